@@ -21,10 +21,10 @@ namespace Welrodex.Ada.Client.Lib.Helpers
             return accountant.EditStep switch
             {
                 AccountantEditStep.Details => $"/setup/{accountant.Id}",
-                AccountantEditStep.Key => $"/keyconfig/{accountant.Id}",
+                AccountantEditStep.KeyConfig => $"/keyconfig/{accountant.Id}",
                 AccountantEditStep.Contacts => $"/contacts/{accountant.Id}",
                 AccountantEditStep.Review => $"/review/{accountant.Id}",
-                AccountantEditStep.Contract => $"/automation/{accountant.Id}",
+                AccountantEditStep.Automation => $"/automation/{accountant.Id}",
                 _ => throw new ArgumentOutOfRangeException()
             };
         }

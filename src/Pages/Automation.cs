@@ -325,11 +325,11 @@ namespace Welrodex.Ada.Client.Lib.Pages
 					await Encryption.GiveAccessToAddressBook(_accountant, masterKey, adaPublicKey);
 				}
 
-				// EditStep only moves forward from Automation to Done. An accountant already past
+				// EditStep only moves forward from Automation to Review. An accountant already past
 				// this step keeps its current step when the user edits automation again.
 				if (_accountant.EditStep == AccountantEditStep.Automation)
 				{
-					_accountant.EditStep = AccountantEditStep.Done;
+					_accountant.EditStep = AccountantEditStep.Review;
 				}
 
 				// Save runs before navigating so that the tasks and the changed EditStep are

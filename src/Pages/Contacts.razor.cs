@@ -469,14 +469,14 @@ public class Contacts: ComponentBase
         }
         // An accountant that has not reached the contact step is sent to the page for its current
         // step; the rest of this method still runs meanwhile.
-        if (_accountant.EditStep < AccountantEditStep.AddContactData)
+        if (_accountant.EditStep < AccountantEditStep.Contacts)
         {
             NavigationManager.NavigateTo(_accountant);
         }
 
         // Accountants still on the contact step start with their own details; later ones start on
         // the address book.
-        _mode = _accountant.EditStep == AccountantEditStep.AddContactData 
+        _mode = _accountant.EditStep == AccountantEditStep.Contacts 
             ? ContactEditMode.SelfContact 
             : ContactEditMode.AddressBook;
 
@@ -571,18 +571,18 @@ public class Contacts: ComponentBase
             await Encryption.GiveAccessToAddressBook(_accountant, masterKeyPair, _accountant.PublicKey);
 
             // The automation's key is granted access only when there are tasks and the edit step
-            // is already past EditAutomation; on a first pass through this page it is not added.
-            if (_accountant.Tasks.Any() && _accountant.EditStep > AccountantEditStep.EditAutomation)
+            // is already past Automation; on a first pass through this page it is not added.
+            if (_accountant.Tasks.Any() && _accountant.EditStep > AccountantEditStep.Automation)
             {
                 var publicKey = await Client.GeneratePublicKey(_accountant);
                 await Encryption.GiveAccessToAddressBook(_accountant, masterKeyPair, publicKey);
             }
             
-            // The edit step only moves forward here; an accountant already past AddContactData
+            // The edit step only moves forward here; an accountant already past Contacts
             // keeps its step.
-            if (_accountant.EditStep == AccountantEditStep.AddContactData)
+            if (_accountant.EditStep == AccountantEditStep.Contacts)
             {
-                _accountant.EditStep = AccountantEditStep.EditAutomation;
+                _accountant.EditStep = AccountantEditStep.Automation;
             }
 
             // The accountant is saved after the access grants, so a failure in upload or granting

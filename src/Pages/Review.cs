@@ -150,7 +150,7 @@ public class Review : ComponentBase
 
         // An accountant whose editing is not finished is sent back to the step where it was left,
         // so this page only shows complete setups.
-        if (_accountant!.EditStep < AccountantEditStep.Finished)
+        if (_accountant!.EditStep < AccountantEditStep.Review)
         {
             NavigationManager.NavigateTo(_accountant);
         }
@@ -177,7 +177,7 @@ public class Review : ComponentBase
     {
         // Activation is stamped only for a finished accountant. Saving and navigating happen
         // either way.
-        if (_accountant!.EditStep == AccountantEditStep.Finished)
+        if (_accountant!.EditStep == AccountantEditStep.Review)
         {
             _accountant!.IsActive = true;
             _accountant!.ActivatedAt = DateTimeOffset.Now;

@@ -247,10 +247,10 @@ public partial class SetUp : ComponentBase
             await JsRunTime.InvokeVoidAsync("MyLib.ShowSpinner", "Finishing up...");
 
 
-            // Only the first step advances to Keys; an accountant already past it keeps its step.
-            if (_accountant.EditStep == AccountantEditStep.Account)
+            // Only the first step advances to KeyConfig; an accountant already past it keeps its step.
+            if (_accountant.EditStep == AccountantEditStep.Details)
             {
-                _accountant.EditStep = AccountantEditStep.Keys;
+                _accountant.EditStep = AccountantEditStep.KeyConfig;
             }
 
             _accountant.DeployedAt = DateTimeOffset.Now;
