@@ -1,0 +1,135 @@
+// Stands in for the Ada WebAPI (ServiceEndpoint, here http://localhost:5100/ada/): accountants, their invoices,
+// Ada's key pairs and logo uploads. The caller's user id is the bearer token ("Authorization: Bearer <user name>").
+using System.Collections.Concurrent;
+using Welrodex.Ada.App.Model;
+using Welrodex.Cryptography;
+using Welrodex.Lib.Data;
+
+namespace Welrodex.Stubs.Servers;
+
+public class AdaStore
+{
+    public ConcurrentDictionary<string, Accountant> Accountants { get; } = new();
+
+    /// <summary>Ada's private key for each accountant: kept here, never sent out.</summary>
+    public ConcurrentDictionary<string, string> PrivateKeys { get; } = new();
+
+    public ConcurrentDictionary<string, List<Invoice>> Invoices { get; } = new();
+
+    public List<Invoice> InvoicesOf(string accountantId)
+    {
+        var list = Invoices.GetOrAdd(accountantId, _ => new List<Invoice>());
+        lock (list)
+            return list.ToList();
+    }
+}
+
+public static class AdaApi
+{
+    private static readonly string[] LogoTypes = ["image/png", "image/gif", "image/jpeg"];
+
+    /// <summary>The user id sent as the bearer token, or null without one.</summary>
+    private static string? Caller(HttpRequest request) =>
+        request.Headers.Authorization.ToString() is var header && header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
+            && header[7..].Trim() is { Length: > 0 } user ? user : null;
+
+    /// <summary>401 without a token, 403 when the accountant belongs to another user, null when the call may go on.</summary>
+    private static IResult? Deny(HttpRequest request, AdaStore store, string accountantId) =>
+        Caller(request) is not { } caller ? Results.Unauthorized()
+        : store.Accountants.TryGetValue(accountantId, out var stored) && !string.IsNullOrEmpty(stored.User) && stored.User != caller
+            ? Results.StatusCode(StatusCodes.Status403Forbidden) : null;
+
+    public static void MapAdaApi(this IEndpointRouteBuilder app)
+    {
+        var ada = app.MapGroup("/ada");
+
+        ada.MapPost("Accountant/Upsert", (HttpRequest request, Accountant accountant, AdaStore store) =>
+        {
+            lock (store)
+            {
+                if (Deny(request, store, accountant.Id) is { } denied)
+                    return denied;
+                if (string.IsNullOrEmpty(accountant.User))
+                    accountant.User = Caller(request);
+                store.Accountants[accountant.Id] = accountant;
+            }
+            return Results.Ok();
+        });
+
+        // Unknown ids answer JSON null (Results.Json would answer an empty body).
+        ada.MapGet("Accountant/GetById", (string id, AdaStore store) => store.Accountants.TryGetValue(id, out var accountant)
+            ? Results.Json(accountant) : Results.Text("null", "application/json"));
+
+        ada.MapGet("Accountant/List", (HttpRequest request, AdaStore store) =>
+        {
+            if (Caller(request) is not { } caller)
+                return Results.Unauthorized();
+            var accountants = store.Accountants.Values.Where(a => a.User == caller || a.IsActive).ToList();
+            accountants.ForEach(a => a.InvoiceCount = store.InvoicesOf(a.Id).Count);
+            return Results.Json(accountants);
+        });
+
+        // The body (the accountant) is ignored: the id says which one.
+        ada.MapPost("Accountant/Delete", (HttpRequest request, string id, AdaStore store) =>
+        {
+            if (Deny(request, store, id) is { } denied)
+                return denied;
+            store.Accountants.TryRemove(id, out _);
+            store.PrivateKeys.TryRemove(id, out _);
+            return Results.Ok();
+        });
+
+        ada.MapGet("Accountant/GeneratePublicKey", (HttpRequest request, string id, AdaStore store) =>
+        {
+            if (Deny(request, store, id) is { } denied)
+                return denied;
+            var keys = new Mnemonic().GetKeyPair(id);
+            store.PrivateKeys[id] = keys.PrivateKey;
+            return Results.Text(keys.PublicKey);
+        });
+
+        ada.MapGet("Invoice/List", (string id, AdaStore store) => Results.Json(store.InvoicesOf(id)));
+
+        // Re-runs the invoice's automations (nothing is sent from here, so they just succeed).
+        ada.MapGet("Invoice/Reprocess", (HttpRequest request, string id, string accountantId, AdaStore store) =>
+        {
+            if (Deny(request, store, accountantId) is { } denied)
+                return denied;
+            if (store.InvoicesOf(accountantId).FirstOrDefault(i => i.Id == id) is not { } invoice)
+                return Results.NotFound();
+            invoice.Error = null;
+            invoice.AutomationFinishedAt = DateTime.UtcNow;
+            return Results.Text($"Invoice {id} reprocessed");
+        });
+
+        // Stands in for the chain feed: a payment to the accountant's contract becomes an invoice.
+        ada.MapPost("Invoice/Add", (string accountantId, Invoice invoice, AdaStore store) =>
+        {
+            if (!store.Accountants.ContainsKey(accountantId))
+                return Results.NotFound();
+            if (string.IsNullOrEmpty(invoice.Id))
+                invoice.Id = Guid.NewGuid().ToString();
+            if (invoice.CreatedAt == default)
+                invoice.CreatedAt = DateTime.UtcNow;
+            var list = store.Invoices.GetOrAdd(accountantId, _ => new List<Invoice>());
+            lock (list)
+                list.Add(invoice);
+            return Results.Json(invoice);
+        });
+
+        // png, gif or jpg (by extension or content type) go to IPFS; the answer is the gateway address.
+        ada.MapPost("UploadLogo", async (HttpRequest request, string id, IpfsStore ipfs) =>
+        {
+            var file = await IpfsGateway.ReadSingleFile(request);
+            var type = LogoTypes.Contains(file?.ContentType) ? file!.ContentType
+                : Path.GetExtension(file?.FileName ?? "").ToLowerInvariant() switch
+                {
+                    ".png" => "image/png", ".gif" => "image/gif", ".jpg" or ".jpeg" => "image/jpeg", _ => null,
+                };
+            if (file == null || type == null)
+                return Results.Json(new FileUploadResult { message = "Only png, gif or jpg logos can be uploaded" });
+            var cid = await ipfs.Add(file, type);
+            return Results.Json(new FileUploadResult { cid = $"https://{cid}.ipfs.w3s.link/" });
+        });
+    }
+}
