@@ -1,4 +1,5 @@
 using Bunit;
+using Microsoft.AspNetCore.Authorization;
 using Flurl.Http;
 using Flurl.Http.Configuration;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -33,6 +34,8 @@ public class AdaContext : BunitContext
         Services.ConfigureAll<HttpClientFactoryOptions>(options =>
             options.HttpMessageHandlerBuilderActions.Add(builder => builder.PrimaryHandler = Servers.Server.CreateHandler()));
         Services.AddSingleton<IJSRuntime>(Browser);
+        // AddAuthorizationCore keeps bUnit's placeholder; AuthorizeView needs the real service.
+        Services.AddTransient<IAuthorizationService, DefaultAuthorizationService>();
         if (user != null)
             Browser.LocalStorage["signed_in_user"] = user;
     }

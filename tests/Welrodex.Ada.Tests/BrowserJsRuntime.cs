@@ -5,7 +5,7 @@ namespace Welrodex.Ada.Tests;
 
 /// <summary>
 /// The browser's side of JS interop for tests: local and session storage kept in memory, MyLib
-/// calls recorded and answered by the test.
+/// calls recorded and answered by the test. Like a browser, it answers after the current render.
 /// </summary>
 public class BrowserJsRuntime : IJSRuntime
 {
@@ -24,7 +24,7 @@ public class BrowserJsRuntime : IJSRuntime
     public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args) =>
         InvokeAsync<TValue>(identifier, CancellationToken.None, args);
 
-    public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args)
+    public async ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args)
     {
         args ??= Array.Empty<object?>();
         lock (Calls)
@@ -38,6 +38,7 @@ public class BrowserJsRuntime : IJSRuntime
             "hasOwnProperty" => storage.ContainsKey((string)args[0]!),
             _ => Answers.TryGetValue(identifier, out var answer) ? JsonSerializer.Deserialize<TValue>(answer(args)) : default(TValue)
         };
-        return ValueTask.FromResult(result is TValue value ? value : default!);
+        await Task.Yield();
+        return result is TValue value ? value : default!;
     }
 }

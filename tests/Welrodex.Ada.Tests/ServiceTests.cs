@@ -47,7 +47,7 @@ public class ServiceTests
     }
 
     [Fact]
-    public void UnlockerRefusesAPasswordThatDoesNotMatchThePhrase()
+    public async Task UnlockerRefusesAPasswordThatDoesNotMatchThePhrase()
     {
         using var context = new AdaContext();
         var mnemonic = new Mnemonic();
@@ -58,14 +58,14 @@ public class ServiceTests
             .Add(x => x.Accountant, accountant)
             .Add(x => x.UnlockedChanged, value => { unlocked = value; }));
 
-        unlocker.Find("input[type=password]").Change("wrong");
-        unlocker.Find("button").Click();
+        await unlocker.WaitForElement("input[type=password]").ChangeAsync(new() { Value = "wrong" });
+        await unlocker.Find("button").ClickAsync(new());
 
         Assert.Contains("Password does not match recovery phrase", context.Browser.Messages("MyLib.ShowMessage"));
         Assert.False(unlocked);
-        unlocker.Find("input[type=password]").Change("right");
-        unlocker.Find("button").Click();
-        Assert.True(unlocked);
+        await unlocker.Find("input[type=password]").ChangeAsync(new() { Value = "right" });
+        await unlocker.Find("button").ClickAsync(new());
+        unlocker.WaitForAssertion(() => Assert.True(unlocked));
     }
 
     [Fact]
