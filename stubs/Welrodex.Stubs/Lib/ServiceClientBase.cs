@@ -16,8 +16,6 @@ public abstract class ServiceClientBase
     private readonly string _clientName;
     private readonly string _endpoint;
 
-    protected ILocalStorageService LocalStorage { get; }
-
     /// <summary>
     /// False after a call found the server unreachable, true again after one that reached it.
     /// </summary>
@@ -29,7 +27,6 @@ public abstract class ServiceClientBase
         _httpClientFactory = httpClientFactory;
         _clientName = clientName;
         _endpoint = configuration[endpointSettingKey] ?? throw new InvalidOperationException($"Setting {endpointSettingKey} is missing");
-        LocalStorage = localStorage;
     }
 
     public void SetOnline() => IsOnline = true;
