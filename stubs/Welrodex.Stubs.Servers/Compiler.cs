@@ -16,17 +16,14 @@ public class NodeCompiler(IWebHostEnvironment environment)
 {
     public const string SolcVersion = "0.8.20";
 
-    /// <summary>compiler/ in the content root or the project folder, looked for from the content root and the binaries upwards.</summary>
-    public string? Folder { get; } = new[] { environment.ContentRootPath, AppContext.BaseDirectory }
-        .SelectMany(path => Enumerable.Range(0, 8).Select(up => Path.GetFullPath(Path.Combine([path, .. Enumerable.Repeat("..", up)]))))
-        .SelectMany(dir => new[] { Path.Combine(dir, "compiler"), Path.Combine(dir, "stubs", "Welrodex.Stubs.Servers", "compiler") })
-        .FirstOrDefault(dir => File.Exists(Path.Combine(dir, "compile.js")));
+    /// <summary>compiler/ in the content root, the project folder both under `dotnet run` and in a test host.</summary>
+    public string Folder { get; } = Path.Combine(environment.ContentRootPath, "compiler");
 
     /// <summary>Runs `node compile.js {kind}` with the request as JSON on stdin: its stdout, or an error message.</summary>
     public async Task<(string? Output, string? Error)> Run(string kind, object request)
     {
-        if (Folder == null || !Directory.Exists(Path.Combine(Folder, "node_modules")))
-            return (null, $"The compiler is not installed: run `npm install` in {Folder ?? "stubs/Welrodex.Stubs.Servers/compiler"}");
+        if (!Directory.Exists(Path.Combine(Folder, "node_modules")))
+            return (null, $"The compiler is not installed: run `npm install` in {Folder}");
         var start = new ProcessStartInfo("node", ["compile.js", kind])
         {
             WorkingDirectory = Folder, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
