@@ -1,5 +1,5 @@
 // Stands in for the Ada WebAPI (ServiceEndpoint, here http://localhost:5100/ada/): accountants, their invoices,
-// Ada's key pairs and logo uploads. The caller's user id is the bearer token ("Authorization: Bearer <user name>").
+// Ada's key pairs, the processing of invoices (InvoiceAutomation) and logo uploads. The caller's user id is the bearer token ("Authorization: Bearer <user name>").
 using System.Collections.Concurrent;
 using Welrodex.Ada.App.Model;
 using Welrodex.Cryptography;
@@ -11,8 +11,11 @@ public class AdaStore
 {
     public ConcurrentDictionary<string, Accountant> Accountants { get; } = new();
 
-    /// <summary>Ada's private key for each accountant: kept here, never sent out.</summary>
-    public ConcurrentDictionary<string, string> PrivateKeys { get; } = new();
+    /// <summary>Ada's key pair for each accountant, the last GeneratePublicKey made: the private key never leaves.</summary>
+    public ConcurrentDictionary<string, Keys> AdaKeys { get; } = new();
+
+    /// <summary>The mails the automations sent.</summary>
+    public ConcurrentQueue<Mail> Outbox { get; } = new();
 
     public ConcurrentDictionary<string, List<Invoice>> Invoices { get; } = new();
 
@@ -75,7 +78,7 @@ public static class AdaApi
             if (Deny(request, store, id) is { } denied)
                 return denied;
             store.Accountants.TryRemove(id, out _);
-            store.PrivateKeys.TryRemove(id, out _);
+            store.AdaKeys.TryRemove(id, out _);
             return Results.Ok();
         });
 
@@ -84,33 +87,33 @@ public static class AdaApi
             if (Deny(request, store, id) is { } denied)
                 return denied;
             var keys = new Mnemonic().GetKeyPair(id);
-            store.PrivateKeys[id] = keys.PrivateKey;
+            store.AdaKeys[id] = keys;
             return Results.Text(keys.PublicKey);
         });
 
         ada.MapGet("Invoice/List", (string id, AdaStore store) => Results.Json(store.InvoicesOf(id)));
 
-        // Re-runs the invoice's automations (nothing is sent from here, so they just succeed).
-        ada.MapGet("Invoice/Reprocess", (HttpRequest request, string id, string accountantId, AdaStore store) =>
+        // Re-runs the invoice's automations with the accountant as it is stored now.
+        ada.MapGet("Invoice/Reprocess", (HttpRequest request, string id, string accountantId, AdaStore store, InvoiceAutomation automation) =>
         {
             if (Deny(request, store, accountantId) is { } denied)
                 return denied;
             if (store.InvoicesOf(accountantId).FirstOrDefault(i => i.Id == id) is not { } invoice)
                 return Results.NotFound();
-            invoice.Error = null;
-            invoice.AutomationFinishedAt = DateTime.UtcNow;
+            automation.Run(store.Accountants[accountantId], invoice);
             return Results.Text($"Invoice {id} reprocessed");
         });
 
-        // Stands in for the chain feed: a payment to the accountant's contract becomes an invoice.
-        ada.MapPost("Invoice/Add", (string accountantId, Invoice invoice, AdaStore store) =>
+        // Stands in for the chain feed: a payment to the accountant's contract becomes an invoice and is processed.
+        ada.MapPost("Invoice/Add", (string accountantId, Invoice invoice, AdaStore store, InvoiceAutomation automation) =>
         {
-            if (!store.Accountants.ContainsKey(accountantId))
+            if (!store.Accountants.TryGetValue(accountantId, out var accountant))
                 return Results.NotFound();
             if (string.IsNullOrEmpty(invoice.Id))
                 invoice.Id = Guid.NewGuid().ToString();
             if (invoice.CreatedAt == default)
                 invoice.CreatedAt = DateTime.UtcNow;
+            automation.Run(accountant, invoice);
             var list = store.Invoices.GetOrAdd(accountantId, _ => new List<Invoice>());
             lock (list)
                 list.Add(invoice);

@@ -15,6 +15,7 @@ builder.Services.ConfigureHttpJsonOptions(o =>
 });
 builder.Services.AddSingleton<IpfsStore>();
 builder.Services.AddSingleton<AdaStore>();
+builder.Services.AddSingleton<InvoiceAutomation>();
 builder.Services.AddSingleton<WorkflowStore>();
 builder.Services.AddSingleton<NodeCompiler>();
 

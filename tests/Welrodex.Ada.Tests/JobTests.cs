@@ -33,6 +33,7 @@ public class JobTests
     private const string Password = "correct horse";
     private const string Ok = """{"item":"0x1","error":null}""";
     private const string BuyerAddress = "0xB0B0000000000000000000000000000000000001";
+    private const string OtherAddress = "0x9999000000000000000000000000000000000002";
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
     private static readonly TimeSpan Compile = TimeSpan.FromSeconds(60);
 
@@ -160,7 +161,7 @@ public class JobTests
         Assert.IsType<SendEmailAccountingTask>(Assert.Single(stored.Tasks));
         Assert.Equal(AccountantEditStep.Review, stored.EditStep);
         Assert.Equal(2, stored.AddressBookAccessRights.Count);
-        var adaPrivateKey = Encoders.Hex.DecodeData(Server<AdaStore>().PrivateKeys[accountant.Id]);
+        var adaPrivateKey = Encoders.Hex.DecodeData(Server<AdaStore>().AdaKeys[accountant.Id].PrivateKey);
         Assert.Equal(new NBitcoin.Key(adaPrivateKey).PubKey.ToHex(), stored.AddressBookAccessRights[1].PublicKey);
     }
 
@@ -184,35 +185,52 @@ public class JobTests
     public async Task AccountantPageShowsInvoicesTotalsAndReportAndPrintsAndReprocesses()
     {
         using var context = new AdaContext();
-        var (accountant, _) = await Saved(context, AccountantEditStep.Review, a => a.IsActive = true, Buyer());
+        var (accountant, _) = await Saved(context, AccountantEditStep.Review, a =>
+        {
+            a.IsActive = true;
+            a.Tasks.Add(new SendEmailAccountingTask { Type = SendEmailTaskType.Buyer });
+            a.Tasks.Add(new SendEmailAccountingTask { Type = SendEmailTaskType.Custom, Email = "books@seller.example" });
+        });
+        await ShareWithAda(context, accountant, Buyer());
         var failed = await PostInvoice(accountant.Id, new Invoice
         {
-            Article = "Support", To = BuyerAddress, Currency = "ETH", Error = "Mail server down", CreatedAt = DateTime.Now.AddMonths(-1),
+            Article = "Support", To = OtherAddress, Currency = "ETH", CreatedAt = DateTime.Now.AddMonths(-1),
             Amount = "1000000000000000000", Decimals = 18, ExchangeRate = 1000,
         });
-        await PostInvoice(accountant.Id, new Invoice
+        var mailed = await PostInvoice(accountant.Id, new Invoice
         {
-            Article = "Consulting", To = BuyerAddress, Currency = "ETH", CreatedAt = DateTime.Now, AutomationFinishedAt = DateTime.Now,
+            Article = "Consulting", To = BuyerAddress, Currency = "ETH", CreatedAt = DateTime.Now,
             Amount = "1500000000000000000", Decimals = 18, ExchangeRate = 2000,
         });
+        Assert.Equal($"No contact in the address book holds the buyer's address {OtherAddress}", failed.Error);
+        Assert.Null(failed.AutomationFinishedAt);
+        Assert.NotNull(mailed.AutomationFinishedAt);
+        Assert.Equal(["buyer@buyer.example", "books@seller.example"], Mails(mailed.Id).Select(x => x.To));
+        Assert.Contains("Buyer Ltd", Mails(mailed.Id)[0].Html);
         context.Browser.Answers["confirm"] = _ => "true";
         var page = context.Render<AccountantDetails>(p => p.Add(x => x.Id, accountant.Id));
 
-        page.WaitForAssertion(() => Assert.Equal(["Consulting", "Buyer Ltd", "Support", "Buyer Ltd"],
+        page.WaitForAssertion(() => Assert.Equal(["Consulting", "Buyer Ltd", "Support", OtherAddress],
             page.FindAll(".invoiceRow .fw-bold").Select(x => x.TextContent)), Wait);
         Assert.Contains("Month to date: $3000", page.Find("div.panel .col-4").TextContent);
         Assert.EndsWith(",3000", page.Find("span.inlinesparkline").TextContent);
         Assert.NotEmpty(Calls(context, "MyLib.UpdateSparkLines"));
 
-        await page.Find("img[alt='Print invoice']").ParentElement!.ClickAsync(new MouseEventArgs());
+        await Assert.Single(page.FindAll("img[alt='Print invoice']")).ParentElement!.ClickAsync(new MouseEventArgs());
         var html = (string)Assert.Single(Calls(context, "MyLib.OpenForPrint"))[0]!;
         Assert.Contains("Consulting", html);
         Assert.Contains("Buyer Ltd", html);
 
+        // The other buyer is added to the book and shared with Ada again; then Reprocess mails the invoice.
+        var other = Buyer();
+        other.Organization = "Other Buyer Ltd";
+        other.SetExtension("X-ADA-WALLET-ETHEREUM", OtherAddress);
+        await ShareWithAda(context, accountant, Buyer(), other);
         await page.Find("img[alt='Reprocess']").ParentElement!.ClickAsync(new MouseEventArgs());
         Assert.Single(Calls(context, "confirm"));
         var invoices = await AdaContext.Servers.CreateClient().GetFromJsonAsync<Invoice[]>("ada/Invoice/List?id=" + accountant.Id);
         Assert.Null(invoices!.Single(x => x.Id == failed.Id).Error);
+        Assert.Contains("Other Buyer Ltd", Mails(failed.Id)[0].Html);
 
         await Button(page, "Reporting").ClickAsync(new MouseEventArgs());
         var rows = page.FindAll("table.dataGrid tbody tr").Select(r => r.QuerySelectorAll("td").Select(x => x.TextContent).ToArray());
@@ -310,6 +328,7 @@ public class JobTests
     private static VCard Buyer()
     {
         var buyer = new VCard { Kind = VCards.Types.Kind.Organization, Organization = "Buyer Ltd" };
+        buyer.Emails.Add(new VCards.Models.Email { EmailAddress = "buyer@buyer.example" });
         buyer.SetExtension("X-ADA-WALLET-ETHEREUM", BuyerAddress.ToLowerInvariant());
         return buyer;
     }
@@ -346,6 +365,18 @@ public class JobTests
         await context.Get<MnemonicServiceClient>().SetPassword(accountant, Password);
         return (accountant, mnemonic);
     }
+
+    /// <summary>Stores the book and shares it with the owner and with a new key of Ada's, as the Contacts page does past Automation.</summary>
+    private static async Task ShareWithAda(AdaContext context, Accountant accountant, params VCard[] book)
+    {
+        var encryption = context.Get<EncryptionServiceClient>();
+        var masterKey = await encryption.StoreAddressBook(accountant, book.ToList());
+        await encryption.GiveAccessToAddressBook(accountant, masterKey, accountant.PublicKey!);
+        await encryption.GiveAccessToAddressBook(accountant, masterKey, (await context.Get<AccountServiceClient>().GeneratePublicKey(accountant))!);
+        await Save(context, accountant);
+    }
+
+    private static List<Mail> Mails(string invoiceId) => Server<AdaStore>().Outbox.Where(x => x.InvoiceId == invoiceId).ToList();
 
     private static async Task<Invoice> PostInvoice(string accountantId, Invoice invoice)
     {
