@@ -24,7 +24,8 @@ public static class Deserializer
         VCard? card = null;
         string? n = null;
         int nested = 0;
-        foreach (var raw in Unfold(text))
+        // A leading byte-order mark (as Windows programs save .vcf files) is not part of the first line.
+        foreach (var raw in Unfold(text.TrimStart('\uFEFF')))
         {
             if (ParseLine(raw) is not { } line)
                 continue;
