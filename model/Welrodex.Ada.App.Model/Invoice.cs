@@ -59,7 +59,7 @@ public class Invoice
     /// </summary>
     public string GetInvoiceAsHtml(Accountant accountant, IEnumerable<VCard>? contacts)
     {
-        var seller = string.IsNullOrWhiteSpace(accountant.ContactInfo) ? null : Deserializer.GetVCard(accountant.ContactInfo);
+        var seller = Deserializer.GetVCard(accountant.ContactInfo);
         var buyer = (contacts ?? Enumerable.Empty<VCard>()).ToLookup(accountant).FindContact(To, false);
         var vat = seller != null && bool.TryParse(seller.GetExtension("X-ADA-VAT-REQUIRED"), out var required) && required
             ? $"<p>VAT {E(seller.GetExtension("X-ADA-VAT-PERCENTAGE"))}% included, VAT nr {E(seller.GetExtension("X-ADA-VAT-NR"))}</p>"

@@ -21,7 +21,7 @@ public class InvoiceAutomation(AdaStore store, IpfsStore ipfs, ILogger<InvoiceAu
     public void Run(Accountant accountant, Invoice invoice)
     {
         var contacts = OpenAddressBook(accountant, out var bookError);
-        var seller = string.IsNullOrWhiteSpace(accountant.ContactInfo) ? null : Deserializer.GetVCard(accountant.ContactInfo);
+        var seller = Deserializer.GetVCard(accountant.ContactInfo);
         var recipients = new List<string>();
         var errors = new List<string>();
         foreach (var task in accountant.Tasks.OfType<SendEmailAccountingTask>())

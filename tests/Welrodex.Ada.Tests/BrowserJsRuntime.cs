@@ -18,8 +18,16 @@ public class BrowserJsRuntime : IJSRuntime
     /// </summary>
     public Dictionary<string, Func<object?[], string>> Answers { get; } = new();
 
-    public IEnumerable<string> Messages(string identifier) =>
-        Calls.Where(x => x.Identifier == identifier).Select(x => x.Args[0]?.ToString() ?? string.Empty);
+    /// <summary>
+    /// The arguments of each call to the identifier, in order.
+    /// </summary>
+    public List<object?[]> CallsTo(string identifier)
+    {
+        lock (Calls)
+            return Calls.Where(x => x.Identifier == identifier).Select(x => x.Args).ToList();
+    }
+
+    public IEnumerable<string> Messages(string identifier) => CallsTo(identifier).Select(x => x[0]?.ToString() ?? string.Empty);
 
     public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args) =>
         InvokeAsync<TValue>(identifier, CancellationToken.None, args);

@@ -57,10 +57,10 @@ public class JobTests
         Assert.Equal(AccountantEditStep.KeyConfig, stored.EditStep);
         Assert.Equal("Ada Ethereum", stored.Name);
         Assert.Equal("0xabcdef0000000000000000000000000000000001", stored.EthereumTestnet);
-        var deploy = Assert.Single(Calls(context, "MyLib.EthereumDeploy"));
+        var deploy = Assert.Single(context.Browser.CallsTo("MyLib.EthereumDeploy"));
         Assert.Contains("addAccountant", (string)deploy[1]!);
         Assert.NotEmpty(((EthereumRpcBasedWallet.CompiledBytecode)deploy[2]!).@object!);
-        var run = Assert.Single(Calls(context, "MyLib.RunMethodEthereum"));
+        var run = Assert.Single(context.Browser.CallsTo("MyLib.RunMethodEthereum"));
         Assert.Equal(new object?[] { "0xAbCdEf0000000000000000000000000000000001", "addAccountant" }, run[2..4]);
         var workflow = Server<WorkflowStore>().Workflows.Values.Single(x => x.Title == "Ada accountant " + id);
         Assert.True(workflow.IsDeployed);
@@ -82,10 +82,10 @@ public class JobTests
         Button(page, "Create accountant").Click();
 
         page.WaitForAssertion(() => Assert.True(Uri(context).EndsWith("/keyconfig/" + accountant.Id), Shown(context)), Compile);
-        var deploy = Assert.Single(Calls(context, "MyLib.DeployContractFromJson"));
+        var deploy = Assert.Single(context.Browser.CallsTo("MyLib.DeployContractFromJson"));
         Assert.Equal("ada-books.testnet", deploy[1]);
         Assert.StartsWith("AGFzbQ", (string)deploy[2]!);
-        Assert.Equal("addAccountant", Assert.Single(Calls(context, "MyLib.RunMethod"))[3]);
+        Assert.Equal("addAccountant", Assert.Single(context.Browser.CallsTo("MyLib.RunMethod"))[3]);
         var stored = (await context.Get<AccountServiceClient>().GetAccountantById(accountant.Id))!;
         Assert.True(stored.IsDeployed);
         Assert.Equal(Blockchain.Near, stored.SelectedChain);
@@ -214,10 +214,10 @@ public class JobTests
             page.FindAll(".invoiceRow .fw-bold").Select(x => x.TextContent)), Wait);
         Assert.Contains("Month to date: $3000", page.Find("div.panel .col-4").TextContent);
         Assert.EndsWith(",3000", page.Find("span.inlinesparkline").TextContent);
-        Assert.NotEmpty(Calls(context, "MyLib.UpdateSparkLines"));
+        Assert.NotEmpty(context.Browser.CallsTo("MyLib.UpdateSparkLines"));
 
         await Assert.Single(page.FindAll("img[alt='Print invoice']")).ParentElement!.ClickAsync(new MouseEventArgs());
-        var html = (string)Assert.Single(Calls(context, "MyLib.OpenForPrint"))[0]!;
+        var html = (string)Assert.Single(context.Browser.CallsTo("MyLib.OpenForPrint"))[0]!;
         Assert.Contains("Consulting", html);
         Assert.Contains("Buyer Ltd", html);
 
@@ -227,7 +227,7 @@ public class JobTests
         other.SetExtension("X-ADA-WALLET-ETHEREUM", OtherAddress);
         await ShareWithAda(context, accountant, Buyer(), other);
         await page.Find("img[alt='Reprocess']").ParentElement!.ClickAsync(new MouseEventArgs());
-        Assert.Single(Calls(context, "confirm"));
+        Assert.Single(context.Browser.CallsTo("confirm"));
         var invoices = await AdaContext.Servers.CreateClient().GetFromJsonAsync<Invoice[]>("ada/Invoice/List?id=" + accountant.Id);
         Assert.Null(invoices!.Single(x => x.Id == failed.Id).Error);
         Assert.Contains("Other Buyer Ltd", Mails(failed.Id)[0].Html);
@@ -303,15 +303,9 @@ public class JobTests
 
     private static T Server<T>() where T : notnull => AdaContext.Servers.Services.GetRequiredService<T>();
 
-    private static List<object?[]> Calls(AdaContext context, string identifier)
-    {
-        lock (context.Browser.Calls)
-            return context.Browser.Calls.Where(x => x.Identifier == identifier).Select(x => x.Args).ToList();
-    }
-
     /// <summary>What the page told the user, for failure messages.</summary>
     private static string Shown(AdaContext context) => string.Join(" | ",
-        new[] { "MyLib.ShowMessage", "MyLib.HideSpinner", "alert" }.SelectMany(x => Calls(context, x)).Select(x => x[0]));
+        new[] { "MyLib.ShowMessage", "MyLib.HideSpinner", "alert" }.SelectMany(context.Browser.Messages));
 
     private static Task Type(IElement element, string value) => element.ChangeAsync(new ChangeEventArgs { Value = value });
 

@@ -79,16 +79,10 @@ public static class Deserializer
                 card.Kind = value.Trim().Equals("org", IgnoreCase) ? Kind.Organization : Kind.Individual;
                 break;
             case "EMAIL":
-                var mail = Unescape(value).Trim();
-                if (mail.StartsWith("mailto:", IgnoreCase))
-                    mail = mail[7..];
-                card.Emails.Add(new Email { EmailAddress = mail, Preference = Preference(line.Params) });
+                card.Emails.Add(new Email { EmailAddress = WithoutScheme(value, "mailto:"), Preference = Preference(line.Params) });
                 break;
             case "TEL":
-                var tel = Unescape(value).Trim();
-                if (tel.StartsWith("tel:", IgnoreCase))
-                    tel = tel[4..];
-                card.Telephones.Add(new Telephone { Number = tel, Preference = Preference(line.Params) });
+                card.Telephones.Add(new Telephone { Number = WithoutScheme(value, "tel:"), Preference = Preference(line.Params) });
                 break;
             case "ADR":
                 var a = Split(value, ';');
@@ -107,6 +101,13 @@ public static class Deserializer
                     card.Kind = Kind.Organization;
                 break;
         }
+    }
+
+    // vCard 4 writes e-mails and telephones as URIs ("mailto:…", "tel:…"); 3.0 writes them bare.
+    private static string WithoutScheme(string value, string scheme)
+    {
+        var text = Unescape(value).Trim();
+        return text.StartsWith(scheme, IgnoreCase) ? text[scheme.Length..] : text;
     }
 
     // vCard 4: PREF=1..100; vCard 2.1/3: TYPE=pref (or a bare PREF parameter); none: 100.
