@@ -423,15 +423,17 @@ public class AccountantDetails : ComponentBase
 	}
 	
 	/// <summary>
-	/// Loads the accountant only on the first parameter set. Later parameter changes reuse the
-	/// cached instance even if Id changes.
+	/// Loads the accountant on the first parameter set and again when Id changes, together with
+	/// its address book. Later parameter sets with the same Id reuse the cached instance.
 	/// </summary>
 	protected override async Task OnParametersSetAsync()
 	{
 		await base.OnParametersSetAsync();
-		if (!string.IsNullOrWhiteSpace(Id) && _accountant == null)
+		if (!string.IsNullOrWhiteSpace(Id) && _accountant?.Id != Id)
 		{
 			_accountant = await Client.GetAccountantById(Id);
+			_contacts = null;
+			_contactFinder = null;
 		}
 
 		// Covers both a missing Id and an Id the service did not resolve. The page renders nothing
@@ -529,7 +531,7 @@ public class AccountantDetails : ComponentBase
 
 	/// <summary>
 	/// Also called when the unlocker reports a lock change, so it must be safe to run repeatedly.
-	/// The address book is fetched at most once per page instance.
+	/// The address book is fetched at most once per accountant shown.
 	/// </summary>
 	private async Task SetState()
 	{

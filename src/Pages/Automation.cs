@@ -263,9 +263,9 @@ namespace Welrodex.Ada.Client.Lib.Pages
 		{
 			await base.OnParametersSetAsync();
 
-			// The accountant is fetched only once, so a later parameter change does not overwrite
-			// edits made on this page.
-			if (!string.IsNullOrWhiteSpace(Id) && _accountant == null)
+			// The accountant is fetched again only when the Id changes, so a later parameter change
+			// with the same Id does not overwrite edits made on this page.
+			if (!string.IsNullOrWhiteSpace(Id) && _accountant?.Id != Id)
 			{
 				_accountant = await this.Client.GetAccountantById(Id);
 			}

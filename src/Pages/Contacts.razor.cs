@@ -39,6 +39,7 @@ public class Contacts: ComponentBase
     private Accountant _accountant;
     private bool _unlocked;
     private List<VCard> _contacts;
+    private string _loadError;
     private VCard _contactInfo;
     private VCard _contact;
     private ContactEditMode _mode = ContactEditMode.SelfContact;
@@ -456,10 +457,13 @@ public class Contacts: ComponentBase
     {
         await base.OnParametersSetAsync();
 
-        // The accountant is loaded once; later parameter changes reuse it even if Id changes.
-        if (!string.IsNullOrWhiteSpace(Id) && _accountant == null)
+        // The accountant and its address book are loaded again only when Id changes; later
+        // parameter changes with the same Id reuse them.
+        if (!string.IsNullOrWhiteSpace(Id) && _accountant?.Id != Id)
         {
             _accountant = await Client.GetAccountantById(Id);
+            _contacts = null;
+            _loadError = null;
         }
 
         if (_accountant == null)
@@ -501,7 +505,7 @@ public class Contacts: ComponentBase
         // comes from the unlocked mnemonic.
         if (_unlocked)
         {
-            // The book is loaded once per component; later lock changes keep the list already in
+            // The book is loaded once per accountant; later lock changes keep the list already in
             // memory.
             if (_contacts == null)
             {
@@ -530,7 +534,10 @@ public class Contacts: ComponentBase
                     }
                     catch (Exception e)
                     {
+                        // The page goes on with an empty list; the error stops Next from storing
+                        // it over the book that failed to load.
                         _contacts = new List<VCard>();
+                        _loadError = e.Message;
                         await JsRunTime.InvokeVoidAsync("MyLib.HideSpinner", e.Message, false);
                     }
                 }
@@ -564,6 +571,11 @@ public class Contacts: ComponentBase
             "Uploading encrypted data to IPFS");
         try
         {
+            if (_loadError != null)
+            {
+                throw new Exception("The address book could not be loaded, so it is not replaced: " + _loadError);
+            }
+
             // The book is stored first, and its key pair is then used to grant access; the owner's
             // key always gets access so the next load finds it.
             var masterKeyPair = await Encryption.StoreAddressBook(_accountant, _contacts);
@@ -609,11 +621,12 @@ public class Contacts: ComponentBase
             foreach (var file in files)
             {
                 //limit to 512kb, for security
-                var buffer = new byte[file.Size];
-                // The stream refuses to read past 512000 bytes, so a larger file fails here and
-                // the catch below reports it; the buffer is sized from the reported file size, and
-                // the loop keeps reading because one ReadAsync may return fewer bytes than asked.
+                // The stream refuses a file over 512000 bytes before the buffer is made, so a
+                // larger file fails here and the catch below reports it; the buffer is sized from
+                // the reported file size, and the loop keeps reading because one ReadAsync may
+                // return fewer bytes than asked.
                 await using var stream = file.OpenReadStream(512000);
+                var buffer = new byte[file.Size];
                 var read = 0;
                 while (read < buffer.Length)
                 {

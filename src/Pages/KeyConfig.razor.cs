@@ -253,9 +253,9 @@ public class KeyConfig : ComponentBase
 	protected override async Task OnParametersSetAsync()
 	{
 		await base.OnParametersSetAsync();
-		// The accountant is loaded only once, so later parameter sets reuse the instance and keep
-		// its in-memory edits.
-		if (!string.IsNullOrWhiteSpace(Id) && _accountant == null)
+		// The accountant is loaded again only when the Id changes, so later parameter sets with the
+		// same Id reuse the instance and keep its in-memory edits.
+		if (!string.IsNullOrWhiteSpace(Id) && _accountant?.Id != Id)
 		{
 			_accountant = await Client.GetAccountantById(Id);
 		}

@@ -133,9 +133,9 @@ public class Review : ComponentBase
         await base.OnParametersSetAsync();
 
 
-        // The fetch happens only once per component instance. A later parameter change with a
-        // different Id keeps showing the accountant that was already loaded.
-        if (!string.IsNullOrWhiteSpace(Id) && _accountant == null)
+        // The fetch happens again only when the Id changes, so a later parameter change with a
+        // different Id shows that accountant.
+        if (!string.IsNullOrWhiteSpace(Id) && _accountant?.Id != Id)
         {
             _accountant = await Client.GetAccountantById(Id);
         }

@@ -57,16 +57,17 @@ public partial class SetUp : ComponentBase
         await base.OnParametersSetAsync();
 
 
-        // Loads only while no accountant is held, so later parameter updates keep the in-memory
-        // record and don't overwrite edits.
-        if (!string.IsNullOrWhiteSpace(Id) && _accountant == null)
+        // Loads only when the Id differs from the accountant held, so later parameter updates with
+        // the same Id keep the in-memory record and don't overwrite edits.
+        if (!string.IsNullOrWhiteSpace(Id) && _accountant?.Id != Id)
         {
             _accountant = await Client.GetAccountantById(Id);
         }
 
-        // With no Id, or when the lookup returns null, a fresh Accountant is used, and its Id
-        // drives the redirect below.
-        _accountant ??= new Accountant();
+        // With no Id a fresh Accountant is used, and its Id drives the redirect below. When the
+        // lookup returns null, the fresh Accountant takes the Id in the address, so a reload
+        // before the first save keeps the same accountant.
+        _accountant ??= string.IsNullOrWhiteSpace(Id) ? new Accountant() : new Accountant { Id = Id };
 
         // Redirect so the URL carries the new Id and a reload reopens the same saved record.
         if (string.IsNullOrWhiteSpace(Id))
@@ -175,6 +176,7 @@ public partial class SetUp : ComponentBase
 
                 if (!string.IsNullOrEmpty(error))
                 {
+                    await JsRunTime.InvokeVoidAsync("MyLib.CloseAllModals");
                     await JsRunTime.InvokeVoidAsync("alert", "Error! " + error);
                     return;
                 }

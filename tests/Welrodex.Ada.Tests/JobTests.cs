@@ -46,6 +46,8 @@ public class JobTests
         var page = context.Render<SetUp>();
         page.WaitForAssertion(() => Assert.Contains("/setup/", Uri(context)), Wait);
         var id = Uri(context).Split('/').Last();
+        // A reload of the new address before anything is saved keeps that accountant.
+        page = context.Render<SetUp>(p => p.Add(x => x.Id, id));
 
         await Type(page.WaitForElement("input[type=text]", Wait), "Ada Ethereum");
         await Button(page, "Connect wallet").ClickAsync(new MouseEventArgs());
@@ -74,7 +76,12 @@ public class JobTests
         var accountant = await Save(context, new Accountant { Name = "Ada Near" });
         context.Browser.Answers["MyLib.DeployContractFromJson"] = args => $"\"{args[1]}\"";
         context.Browser.Answers["MyLib.RunMethod"] = _ => Ok;
-        var page = context.Render<SetUp>(p => p.Add(x => x.Id, accountant.Id));
+        var other = await Save(context, new Accountant { Name = "Ada Other" });
+        var page = context.Render<SetUp>(p => p.Add(x => x.Id, other.Id));
+        page.WaitForElement("select", Wait);
+        // The router reuses the page when only the Id changes.
+        page.Render(p => p.Add(x => x.Id, accountant.Id));
+        page.WaitForAssertion(() => Assert.Equal("Ada Near", page.Find("input[type=text]").GetAttribute("value")), Wait);
 
         await Type(page.WaitForElement("select", Wait), "Near");
         await Type(page.Find(".blockchainSelector input[type=text]"), "ada-books.testnet");
@@ -97,9 +104,14 @@ public class JobTests
     {
         using var context = new AdaContext();
         var accountant = await Save(context, new Accountant { Name = "Ada Keys", IsDeployed = true, EditStep = AccountantEditStep.KeyConfig });
-        var page = context.Render<KeyConfig>(p => p.Add(x => x.Id, accountant.Id));
+        var other = await Save(context, new Accountant { Name = "Ada Other", IsDeployed = true, EditStep = AccountantEditStep.KeyConfig });
+        var page = context.Render<KeyConfig>(p => p.Add(x => x.Id, other.Id));
+        page.WaitForElement("textarea", Wait);
+        // The router reuses the page when only the Id changes.
+        page.Render(p => p.Add(x => x.Id, accountant.Id));
+        page.WaitForAssertion(() => Assert.Equal(context.Browser.LocalStorage.GetValueOrDefault($"mnemonic_{accountant.Id}"), page.Find("textarea").TextContent), Wait);
 
-        var words = page.WaitForElement("textarea", Wait).TextContent.Split(' ');
+        var words = page.Find("textarea").TextContent.Split(' ');
         Assert.Equal(12, words.Length);
         await Button(page, "Next").ClickAsync(new MouseEventArgs());
         var asked = page.FindAll("h2").Select(x => x.TextContent).Single(x => x.StartsWith('#'));
@@ -143,6 +155,24 @@ public class JobTests
         var anna = Assert.Single(book);
         Assert.Equal("Muster AG", anna.Organization);
         Assert.Equal(BuyerAddress, anna.GetExtension("X-ADA-WALLET-ETHEREUM"));
+    }
+
+    [Fact]
+    public async Task AnAddressBookThatFailsToLoadIsNotUploadedOver()
+    {
+        using var context = new AdaContext();
+        var (accountant, _) = await Saved(context, AccountantEditStep.Review, null, Buyer());
+        // The gateway doesn't hold this book.
+        accountant.AddressBookUrl = IpfsStore.Cid("gone"u8.ToArray());
+        await Save(context, accountant);
+        var page = context.Render<Contacts>(p => p.Add(x => x.Id, accountant.Id));
+
+        page.WaitForAssertion(() => Assert.NotEmpty(context.Browser.CallsTo("MyLib.HideSpinner")), Wait);
+        await Button(page, "Encrypt and upload").ClickAsync(new MouseEventArgs());
+
+        var stored = (await context.Get<AccountServiceClient>().GetAccountantById(accountant.Id))!;
+        Assert.Equal(accountant.AddressBookUrl, stored.AddressBookUrl);
+        Assert.Contains("The address book could not be loaded", Shown(context));
     }
 
     [Fact]
