@@ -125,15 +125,15 @@ public class AccountServiceClient : ServiceClientBase
             // the cache, and ids only cached locally (for example saved while offline) are
             // appended.
             var accountantsFromStorage = await GetAccountantsFromStorage();
-            foreach (var storageFlow in accountantsFromStorage)
+            foreach (var storedAccountant in accountantsFromStorage)
             {
-                if (accountants.Any(x => x.Id == storageFlow.Id))
+                if (accountants.Any(x => x.Id == storedAccountant.Id))
                 {
-                    await RemoveFromStorage(storageFlow.Id);
+                    await RemoveFromStorage(storedAccountant.Id);
                 }
                 else
                 {
-                    accountants.Add(storageFlow);
+                    accountants.Add(storedAccountant);
                 }
             }
             return accountants.ToArray();

@@ -508,13 +508,13 @@ public class AccountantDetails : ComponentBase
 			return null;
 		}
 
-		const int num = 15;
-		var chart = new int[num];
+		const int days = 15;
+		var chart = new int[days];
 		// Both the keys and the lookups use ToShortDateString in the same culture, so they match.
 		// The grouping is by calendar day and ignores the time of day.
 		var invoiceLookup = _invoices.ToLookup(x => x.CreatedAt.Date.ToShortDateString());
 		var now = DateTime.Now.Date;
-		for (var i = 0; i < num; i++)
+		for (var i = 0; i < days; i++)
 		{
 			var date = now.AddDays(-i).ToShortDateString();
 			var invoicesOnDate = invoiceLookup[date].ToList();
@@ -523,7 +523,7 @@ public class AccountantDetails : ComponentBase
 			var value = Convert.ToInt32(amountOnDate);
 			// Reverses the order so the array is oldest first. i = 0 (today) goes to index 14, and
 			// i = 14 goes to index 0.
-			chart[num  - i - 1] = value;
+			chart[days - i - 1] = value;
 		}
 		
 		return chart;

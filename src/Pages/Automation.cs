@@ -347,9 +347,9 @@ namespace Welrodex.Ada.Client.Lib.Pages
 			}
 		}
 
-		private async Task AddTask(AccountingTaskBase sendEmailAccountingTask)
+		private async Task AddTask(AccountingTaskBase task)
 		{
-			_accountant.Tasks.Add(sendEmailAccountingTask);
+			_accountant.Tasks.Add(task);
 
 			// The modal is opened through Bootstrap data attributes, so it must be closed through
 			// script after the task is added.

@@ -145,22 +145,22 @@ public partial class SetUp : ComponentBase
 
             // The workflow is created before code generation; the result feeds both printing and
             // MarkAsDeployed.
-            var accountant = await WelrodexClient.CreateNewWorkflow(workflowString, _accountant);
+            var workflowId = await WelrodexClient.CreateNewWorkflow(workflowString, _accountant);
 
             await JsRunTime.InvokeVoidAsync("MyLib.ShowSpinner", "Creating smart contract from workflow");
 
             // Near gets generated code for the Rust compile endpoint; every other chain gets
             // Solidity.
             var code = _accountant.SelectedChain == Blockchain.Near
-                ? await WelrodexClient.PrintNear(accountant)
-                : await WelrodexClient.PrintSolidity(accountant);
+                ? await WelrodexClient.PrintNear(workflowId)
+                : await WelrodexClient.PrintSolidity(workflowId);
 
             await JsRunTime.InvokeVoidAsync("MyLib.ShowSpinner",
                 "Compiling and deploying to " + _accountant?.SelectedBlockchainKind.ToString().ToLower());
 
             var network = NetworkService.GetNetwork(_accountant.GetIsland(_accountant.SelectedBlockchainKind));
 
-            string sol = null;
+            string abi = null;
 
             if (_accountant.SelectedChain == Blockchain.Near)
             {
@@ -228,14 +228,14 @@ public partial class SetUp : ComponentBase
 
                 // The ABI is serialised once and reused for the deploy, the method call and
                 // MarkAsDeployed.
-                sol = JsonConvert.SerializeObject(contract.abi);
+                abi = JsonConvert.SerializeObject(contract.abi);
 
                 var address = await JsRunTime.InvokeAsync<string>("MyLib.EthereumDeploy", network,
-                    sol, contract.evm.bytecode);
+                    abi, contract.evm.bytecode);
 
                 // The address is stored lowercase so later saves and comparisons use one form.
                 _accountant.SetAddress(_accountant.SelectedBlockchainKind, address.ToLower());
-                var response = await JsRunTime.InvokeAsync<AddAccountantResponse>("MyLib.RunMethodEthereum", network, sol, address,
+                var response = await JsRunTime.InvokeAsync<AddAccountantResponse>("MyLib.RunMethodEthereum", network, abi, address,
                     "addAccountant", new Dictionary<string, object>{
                         {"address", "0xbA99239345Cc124a40BFecfe63Aa30496D8a0D30"}});
 
@@ -262,7 +262,7 @@ public partial class SetUp : ComponentBase
             await Save();
 
 
-            await WelrodexClient.MarkAsDeployed(accountant, _accountant, sol);
+            await WelrodexClient.MarkAsDeployed(workflowId, _accountant, abi);
 
             await JsRunTime.InvokeVoidAsync("MyLib.HideSpinner", "Done!", true);
 

@@ -9,13 +9,13 @@ namespace Welrodex.Ada.Client.Lib.Shared;
 
 public class LoginDisplay : ComponentBase
 {
-    private bool collapseNavMenu = true;
+    private bool collapseLoginMenu = true;
 
     [Inject] private SignOutSessionStateManager SignOutManager { get; set; } = default!;
 
     [Inject] private NavigationManager Navigation { get; set; } = default!;
 
-    private string? NavMenuCssClass => collapseNavMenu ? "collapse" : null;
+    private string? LoginMenuCssClass => collapseLoginMenu ? "collapse" : null;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -56,7 +56,7 @@ public class LoginDisplay : ComponentBase
         builder.CloseElement();
         builder.OpenElement(14, "div");
         // The menu starts collapsed; each avatar click flips the "collapse" class.
-        builder.AddAttribute(15, "class", "loginMenu " + NavMenuCssClass);
+        builder.AddAttribute(15, "class", "loginMenu " + LoginMenuCssClass);
         builder.OpenElement(16, "button");
         builder.AddAttribute(17, "class", "nav-link btn btn-link");
         builder.AddAttribute(18, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, BeginSignOut));
@@ -67,7 +67,7 @@ public class LoginDisplay : ComponentBase
 
     private void OpenLoginInfo()
     {
-        collapseNavMenu = !collapseNavMenu;
+        collapseLoginMenu = !collapseLoginMenu;
     }
 
     /// <summary>
