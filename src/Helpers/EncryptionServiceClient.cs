@@ -40,7 +40,7 @@ public class EncryptionServiceClient
         // lost on a round trip.
         var rawAddressBook = VCardCollectionSerializer.Serialize(addressBook).Replace("'", "");
         var content = mnemonic.Encrypt(accountant.Id, rawAddressBook);
-        var url = await _uploader.UploadFile($"address_book.txt", content);
+        var url = await _uploader.UploadFile("address_book.txt", content);
         accountant.AddressBookUrl = url;
         accountant.AddressBookAccessRights.Clear();
         return masterKeyPair;
@@ -69,7 +69,7 @@ public class EncryptionServiceClient
     {
         string json = JsonSerializer.Serialize(masterKey);
         string encryptedMasterKey = Keys.Encrypt(publicKey, json);
-        var url = await _uploader.UploadFile($"address_book_access.txt", encryptedMasterKey);
+        var url = await _uploader.UploadFile("address_book_access.txt", encryptedMasterKey);
         accountant.AddressBookAccessRights.Add(new ContentAccessRight { AccessKeyUrl = url, PublicKey = publicKey });
     }
     

@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using System.Reflection.Metadata;
 using System.Threading.Tasks;
 using Welrodex.Ada.App.Model;
 using Welrodex.Ada.Client.Lib.Helpers;
@@ -312,7 +311,7 @@ namespace Welrodex.Ada.Client.Lib.Pages
 					// Ada gets access only when there is at least one task; with an empty task
 					// list no key is generated and the page goes straight to saving.
 					var mnemonic = await Mnemonics.GetMnemonic(_accountant);
-					Welrodex.Cryptography.Mnemonic userMnemonic = new Welrodex.Cryptography.Mnemonic(mnemonic);
+					var userMnemonic = new Mnemonic(mnemonic);
 					var password = await Mnemonics.GetPassword(_accountant);
 					// The order matters: the master key comes from the user's mnemonic and
 					// password, and only after that is it shared with Ada's new public key.

@@ -311,7 +311,7 @@ public class Contacts: ComponentBase
         builder.AddAttribute(160, "class", "col col-3 right");
         builder.OpenElement(162, "span");
         builder.AddAttribute(163, "class", "badge bg-dark");
-        builder.AddContent(165, (object)contact.Kind);
+        builder.AddContent(165, contact.Kind);
         builder.CloseElement();
         builder.CloseElement();
 

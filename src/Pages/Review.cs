@@ -31,7 +31,7 @@ public class Review : ComponentBase
     [Inject] private MnemonicServiceClient Mnemonics { get; set; } = default!;
 
     [Inject] private AccountServiceClient Client { get; set; } = default!;
-    private Welrodex.Ada.App.Model.Accountant? _accountant;
+    private Accountant? _accountant;
 
     [Parameter]
     public string? Id { get; set; }

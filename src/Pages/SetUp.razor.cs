@@ -164,10 +164,8 @@ public partial class SetUp : ComponentBase
 
             if (_accountant.SelectedChain == Blockchain.Near)
             {
-                var rustCode = code;
-
                 var compilationResponseForm = await "https://compiler.example/compile"
-                    .PostJsonAsync(new { rustCode }).ReceiveJson();
+                    .PostJsonAsync(new { rustCode = code }).ReceiveJson();
 
                 // The response is dynamic; "as string" yields null for a missing or non-string
                 // field instead of throwing.

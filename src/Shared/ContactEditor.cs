@@ -286,7 +286,7 @@ public class ContactEditor : ComponentBase
     {
         get
         {
-            return (Contact.GetExtension("X-ADA-VAT-NR"));
+            return Contact.GetExtension("X-ADA-VAT-NR");
         }
         set
         {
@@ -298,7 +298,7 @@ public class ContactEditor : ComponentBase
     {
         get
         {
-            return (Contact.GetExtension("X-ADA-ORG-REG-NR"));
+            return Contact.GetExtension("X-ADA-ORG-REG-NR");
         }
         set
         {
