@@ -141,7 +141,7 @@ public partial class SetUp : ComponentBase
             // The template's placeholder title is replaced so each workflow gets its own name,
             // e.g. "Ada accountant 42".
             var workflowString = (await WelrodexClient.GetTemplateWorkflow())
-                .Spec.Replace("Accept invoices Template", "Ada accountant " + _accountant.Id);
+                .Spec.Replace(WelrodexServiceClient.AcceptInvoicesTemplateName, "Ada accountant " + _accountant.Id);
 
             // The workflow is created before code generation; the result feeds both printing and
             // MarkAsDeployed.
