@@ -164,13 +164,13 @@ public partial class SetUp : ComponentBase
 
             if (_accountant.SelectedChain == Blockchain.Near)
             {
-                var compilationResponseForm = await "https://compiler.example/compile"
+                var compilationResponse = await "https://compiler.example/compile"
                     .PostJsonAsync(new { rustCode = code }).ReceiveJson();
 
                 // The response is dynamic; "as string" yields null for a missing or non-string
                 // field instead of throwing.
-                string error = compilationResponseForm.error as string;
-                string data = compilationResponseForm.data as string;
+                string error = compilationResponse.error as string;
+                string data = compilationResponse.data as string;
 
                 if (!string.IsNullOrEmpty(error))
                 {
